@@ -68,7 +68,7 @@ namespace pandaWebDown
                 url != null && url.Trim() != "");
             if (!b) return null;
 
-            this.Url = UrlHelper.l0lO1Ol01O1010lO1Ol01O10(url);
+            this.Url = publicSub.analyseWebsiteBaseAddress(url);
             this.cookieString = cookie;
             CookieContainer cc = new CookieContainer();
             cc.PerDomainCapacity = 200;
@@ -178,7 +178,7 @@ namespace pandaWebDown
 
         public CookieContainer GetContainerByUrl(string url)
         {
-            url = UrlHelper.l0lO1Ol01O1010lO1Ol01O10(url);
+            url = publicSub.analyseWebsiteBaseAddress(url);
             Uri u = new Uri(url);
             return BuildContainer(true, u);
         }
@@ -375,7 +375,7 @@ namespace pandaWebDown
 
             string cookie0 = "";
             if (browser.Url != null && mode != 0)
-                cookie0 = UrlHelper.l0lO1Ol01O1010lO1Ol01O10(browser.Url);//クライアント他
+                cookie0 = publicSub.getCookieForSystem(browser.Url);//クライアント他
             if (cookie0 == null) cookie0 = "";
 
             string cookie1 = "";

@@ -422,7 +422,7 @@ namespace pandaWebDown
             }
             return cookieStr.ToString();
         }
-        private static string GetCookies(string url)
+        internal static string GetCookies(string url)
         {
             uint size = 256;
             StringBuilder sb = new StringBuilder((int)size);

@@ -79,6 +79,11 @@ namespace pandaWebDown
 
             return 1;
         }
+        // 程序入口
+        static void Main()
+        {
+            new mainRun().main();
+        }
         //分散启动控制
         public int main()
         {

@@ -1,0 +1,62 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using pandaWebDown;
+using Xunit;
+
+namespace pandaWebDown.Tests
+{
+    // 作业测试：像父程序那样启动 pandaWebDown.exe 并发包
+    public class programTests
+    {
+        [Fact]
+        public void startHeartbeatStop()
+        {
+            using (program p = program.start())
+            {
+                Assert.False(File.Exists(Path.Combine(p.folder, "webdown.ini")));
+                Assert.Equal(1, p.send(program.control(program.myID, 1), 5000)[12]);
+                // 别的id不算心跳，不回答
+                Assert.Empty(p.send(program.control(program.myID + 1, 1), 2000));
+                byte[] stop = program.control(program.myID, 2);
+                Assert.Equal(stop, p.send(stop, 5000).Take(13).ToArray());
+                Assert.True(p.process.WaitForExit(20000));
+            }
+        }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("<sysmyid>4242</sysmyid><myip>127.0.0.1</myip>")]
+        public void harmlessMistakeEndsByItself(string ini)
+        {
+            using (program p = new program(ini))
+            {
+                Assert.True(p.process.WaitForExit(20000));
+            }
+        }
+
+        [Fact]
+        public void downloadCarriesCookiesAgentAndPost()
+        {
+            using (pageServer web = new pageServer())
+            using (program p = program.start())
+            {
+                webDown task = new webDown();
+                task.enterUrl = web.url + "page";
+                task.RUserAgent = "pandaTest/1.0";
+                task.dm_cookie = new dataManage_cookie("a=1;b=2", task.enterUrl);
+                webDown back = p.download(task);
+                Assert.Equal(pageServer.text, back.fileCode);
+                Assert.Equal("GET", web.method);
+                Assert.Equal("pandaTest/1.0", web.userAgent);
+                Assert.Equal("a=1; b=2", web.cookie);
+                Assert.Contains("sid=xyz;", back.dm_cookie.getCookieString());
+
+                task.postData = Encoding.ASCII.GetBytes("x=1&y=2");
+                p.download(task);
+                Assert.Equal("POST", web.method);
+                Assert.Equal("x=1&y=2", web.body);
+            }
+        }
+    }
+}
