@@ -1161,6 +1161,7 @@ namespace pandaWebDown
             RAccess_Control_Allow_Headers = publicSub.readToPandaSaveString("d20", ref code);
             headAdds = publicSub.readToPandaSaveString("d20.1", ref code);
             SOrigin = publicSub.readToPandaSaveString("d21", ref code);
+            fileValueIsZip = publicSub.readToPandaSaveString("d22", ref code);
 
             myTempStr = publicSub.readToPandaSaveString("d50", ref code);
             if (myTempStr != null && myTempStr != "" && publicSub.IsNumeric(myTempStr, 1, 1)) myItemNumber = int.Parse(myTempStr);

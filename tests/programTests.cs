@@ -58,5 +58,25 @@ namespace pandaWebDown.Tests
                 Assert.Equal("x=1&y=2", web.body);
             }
         }
+
+        [Fact]
+        public void packedPagesAreDecoded()
+        {
+            using (pageServer web = new pageServer())
+            using (program p = program.start())
+            {
+                webDown task = new webDown();
+                task.enterUrl = web.url + "gzip";
+                webDown back = p.download(task);
+                Assert.Equal("utf-8", back.webCodeType);
+                Assert.Equal(pageServer.text, back.fileCode);
+
+                // 只有 meta 标签写明 gb2312，用 deflate 压缩
+                task.enterUrl = web.url + "gb2312";
+                back = p.download(task);
+                Assert.Equal("gb2312", back.webCodeType);
+                Assert.Equal(pageServer.gbText, back.fileCode);
+            }
+        }
     }
 }
