@@ -36,11 +36,10 @@ namespace pandaWebDown
         public static string readToXml(string text, string name)
         {
             if (text == null || name == null) return null;
-            string lowText = text.ToLower();
-            int pos = lowText.IndexOf("<" + name.ToLower() + ">");
+            int pos = text.IndexOf("<" + name + ">", StringComparison.OrdinalIgnoreCase);
             if (pos == -1) return null;
             pos += name.Length + 2;
-            int pos2 = lowText.IndexOf("</" + name.ToLower() + ">", pos);
+            int pos2 = text.IndexOf("</" + name + ">", pos, StringComparison.OrdinalIgnoreCase);
             if (pos2 == -1) return null;
             return text.Substring(pos, pos2 - pos).Trim();
         }
