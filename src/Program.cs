@@ -211,7 +211,7 @@ namespace pandaWebDown
                     }
 
                     //===============
-                    if (requestBuffer.Length >= 12 && requestBuffer[0] == 255 && requestBuffer[1] == 255 && requestBuffer[2] == 0 && requestBuffer[3] == 0)
+                    if (requestLength >= 12 && requestBuffer[0] == 255 && requestBuffer[1] == 255 && requestBuffer[2] == 0 && requestBuffer[3] == 0)
                     {
                         key = IniFile.GetString(requestBuffer, 4);
                         if (string.Compare(key, ExpectedKey) == 0)
@@ -220,18 +220,20 @@ namespace pandaWebDown
                             {
                                 lastPingTime = DateTime.Now;
                                 requestBuffer[12] = GetLoadLevel();
-                                client.Send(requestBuffer, requestBuffer.Length, System.Net.Sockets.SocketFlags.None);
+                                client.Send(requestBuffer, requestLength, System.Net.Sockets.SocketFlags.None);
                                 client.Close();
                             }
                             else if (requestBuffer[12] == 2)
                             {
                                 MonitorState = 2;
-                                client.Send(requestBuffer, requestBuffer.Length, System.Net.Sockets.SocketFlags.None);
+                                client.Send(requestBuffer, requestLength, System.Net.Sockets.SocketFlags.None);
                                 client.Close();
                                 break;
                             }
                         }
+                        client.Close(); // 其他key或命令
                     }
+                    else if (requestLength == 0) client.Close(); // 没有收到数据
                     else
                     {
                         var job = new DownloadJob();
@@ -256,6 +258,7 @@ namespace pandaWebDown
                                 WorkerThreads[slot].Start();
                                 System.Threading.Thread.Sleep(100);
                             }
+                            this.WorkerStates[slot] = 2; // 交给线程后即为忙
                             try
                             {
                                 this.WorkerSignals[slot].Set();
@@ -266,6 +269,7 @@ namespace pandaWebDown
                             }
                             break;
                         }
+                        if (slot >= this.WorkerThreads.Length) client.Close(); // 没有空闲线程
                         // 写入请求
 
                         job = null;
@@ -321,6 +325,7 @@ namespace pandaWebDown
             catch (Exception e)
             {
                 WriteLog(e.ToString());
+                if (socket != null) socket.Close(); // 中止时释放端口
             }
 
 
@@ -380,8 +385,12 @@ namespace pandaWebDown
 
                     WriteLog("下载线程(" + index.ToString() + ")下载完成，len=" + buf.Length.ToString());
                 }
-                catch
-                {;}
+                catch (Exception e)
+                {
+                    job.Started = true;
+                    WriteLog(e.ToString());
+                    if (this.clientSockets[index] != null) this.clientSockets[index].Close();
+                }
 
                 try
                 {
@@ -461,6 +470,7 @@ namespace pandaWebDown
                 System.Net.Sockets.Socket client = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
                 client.Connect(iPEndPoint);
                 client.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.SendTimeout, 1000);
+                client.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReceiveTimeout, 1000);
                 var request = new byte[5];
                 request[0] = (byte)255;
                 request[1] = (byte)255;

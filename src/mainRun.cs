@@ -220,6 +220,7 @@ namespace pandaWebDown
                     socket.Listen(0);
                     Socket vsSocket = socket.Accept();
                     downSetLen = 0;
+                    Array.Clear(downSet, 0, downSet.Length); //清除上次的数据
 
                     if (systemEstate == 2) break;
                     if (systemEstate == 3) break;
@@ -243,7 +244,8 @@ namespace pandaWebDown
                             }
                             Buffer.BlockCopy(socketInt, 0, downSet, downSetLen, socketLen);
                             downSetLen += socketLen;
-                            if (socketLen < socketInt.Length) break;
+                            //下载任务按包头中的长度读完
+                            if (socketLen < socketInt.Length && (downSet[0] != 0 || downSetLen < 5 || downSetLen >= publicSub.byteToInt(downSet, 1))) break;
                         }
                     }
                     catch (Exception ee2)
@@ -251,7 +253,7 @@ namespace pandaWebDown
                         this.logOut(ee2.ToString());
                     }
 
-                    if (downSet.Length >= 12 && downSet[0] == 0xFF && downSet[1] == 0xFF && downSet[2] == 0x00 && downSet[3] == 0x00)
+                    if (downSetLen >= 12 && downSet[0] == 0xFF && downSet[1] == 0xFF && downSet[2] == 0x00 && downSet[3] == 0x00)
                     {
                         long cl2 = publicSub.byteToLong(downSet, 4);
                         if (cl2 == mainRun.sysMyID) 
@@ -261,7 +263,7 @@ namespace pandaWebDown
                                 //心跳 
                                 mainSocektDT = DateTime.Now;
                                 downSet[12] = mySoftCheck(); 
-                                vsSocket.Send(downSet, downSet.Length, SocketFlags.None);
+                                vsSocket.Send(downSet, downSetLen, SocketFlags.None);
                                 vsSocket.Close();
                             }
                             else if (downSet[12] == 2)
@@ -269,13 +271,15 @@ namespace pandaWebDown
                                 //终止
                                 systemEstate = 2;
 
-                                vsSocket.Send(downSet, downSet.Length, SocketFlags.None);
+                                vsSocket.Send(downSet, downSetLen, SocketFlags.None);
                                 vsSocket.Close();
 
                                 break;
                             }
                         }
+                        vsSocket.Close(); //其他id或命令
                     }
+                    else if (downSetLen == 0) vsSocket.Close(); //没有收到数据
                     else
                     {
                         webDown usWebDown = new webDown();
@@ -297,6 +301,7 @@ namespace pandaWebDown
                                 this.downThread[cl].Start();
                                 Thread.Sleep(100);
                             }
+                            this.threadEstate[cl] = 2; //交给线程后即为忙
                             try
                             {
                                 this.threadReadWait[cl].Set();
@@ -307,6 +312,7 @@ namespace pandaWebDown
                             }
                             break;
                         }
+                        if (cl >= this.downThread.Length) vsSocket.Close(); //没有空闲线程
 
                         usWebDown = null;
                     }
@@ -351,6 +357,7 @@ namespace pandaWebDown
             catch (Exception ee)
             {
                 this.logOut(ee.ToString());
+                if (socket != null) socket.Close(); //中止时释放端口
             }
             systemEstate = 2;
             systemOut = true;
@@ -408,7 +415,12 @@ namespace pandaWebDown
 
                         this.logOut("下载线程(" + useItemNumber.ToString() + ")下载完成，len=" + echoData.Length.ToString());
                     }
-                    catch { }
+                    catch (Exception ee)
+                    {
+                        useSet.isDownOK = true;
+                        this.logOut(ee.ToString());
+                        if (this.allSocket[useItemNumber] != null) this.allSocket[useItemNumber].Close();
+                    }
                     try
                     {
                         useSet.clear();
@@ -477,6 +489,7 @@ namespace pandaWebDown
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             socket.Connect(ipe);
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, 1000);
+            socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 1000);
 
             byte[] socketData = new byte[5];
             socketData[0] = 0xff;
@@ -487,7 +500,12 @@ namespace pandaWebDown
 
             int socketLen = socket.Send(socketData, socketData.Length, SocketFlags.None);
             Thread.Sleep(100);
-            socketLen = socket.Receive(socketData, socketData.Length, SocketFlags.None);
+            try
+            {
+                socketLen = socket.Receive(socketData, socketData.Length, SocketFlags.None);
+            }
+            catch
+            { }
             socket.Close();
         }
 

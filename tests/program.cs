@@ -55,31 +55,31 @@ namespace pandaWebDown.Tests
             return packet;
         }
 
-        // 发送一个包，读到对方关闭或超时为止
-        public byte[] send(byte[] packet, int timeout)
+        // 发送一个包（pause>0 时分两段，中间停 pause 毫秒），读到对方关闭为止；超时抛出 IOException
+        public byte[] send(byte[] packet, int timeout, int pause = 0)
         {
             using (TcpClient client = new TcpClient())
             {
                 client.Connect(IPAddress.Loopback, port);
                 client.ReceiveTimeout = timeout;
                 NetworkStream stream = client.GetStream();
-                stream.Write(packet, 0, packet.Length);
+                int first = pause > 0 ? packet.Length / 2 : packet.Length;
+                stream.Write(packet, 0, first);
+                Thread.Sleep(pause);
+                stream.Write(packet, first, packet.Length - first);
+                if (packet.Length == 0) client.Client.Shutdown(SocketShutdown.Send);
                 MemoryStream all = new MemoryStream();
                 byte[] buffer = new byte[65536];
-                try
-                {
-                    int n;
-                    while ((n = stream.Read(buffer, 0, buffer.Length)) > 0) all.Write(buffer, 0, n);
-                }
-                catch (IOException) { }
+                int n;
+                while ((n = stream.Read(buffer, 0, buffer.Length)) > 0) all.Write(buffer, 0, n);
                 return all.ToArray();
             }
         }
 
         // 发送下载任务，用 recodeMySet 解开回答（缓冲区后面留有空间）
-        public webDown download(webDown task)
+        public webDown download(webDown task, int pause = 0)
         {
-            return decode(send(task.createMySet(true), 30000));
+            return decode(send(task.createMySet(true), 30000, pause));
         }
         public static webDown decode(byte[] packet)
         {

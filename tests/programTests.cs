@@ -16,8 +16,9 @@ namespace pandaWebDown.Tests
             {
                 Assert.False(File.Exists(Path.Combine(p.folder, "webdown.ini")));
                 Assert.Equal(1, p.send(program.control(program.myID, 1), 5000)[12]);
-                // 别的id不算心跳，不回答
-                Assert.Empty(p.send(program.control(program.myID + 1, 1), 2000));
+                // 别的id或命令不算心跳：不回答，关闭连接
+                Assert.Empty(p.send(program.control(program.myID + 1, 1), 5000));
+                Assert.Empty(p.send(program.control(program.myID, 3), 5000));
                 byte[] stop = program.control(program.myID, 2);
                 Assert.Equal(stop, p.send(stop, 5000).Take(13).ToArray());
                 Assert.True(p.process.WaitForExit(20000));
@@ -51,9 +52,12 @@ namespace pandaWebDown.Tests
                 Assert.Equal("pandaTest/1.0", web.userAgent);
                 Assert.Equal("a=1; b=2", web.cookie);
                 Assert.Contains("sid=xyz;", back.dm_cookie.getCookieString());
+                // 没有数据的连接不会再跑上一个任务
+                Assert.Empty(p.send(new byte[0], 5000));
 
+                // 分两段到达的任务要读完
                 task.postData = Encoding.ASCII.GetBytes("x=1&y=2");
-                p.download(task);
+                p.download(task, 300);
                 Assert.Equal("POST", web.method);
                 Assert.Equal("x=1&y=2", web.body);
             }
