@@ -68,6 +68,7 @@ namespace pandaWebDown
 
         public webDown()
         {
+            ServicePointManager.ServerCertificateValidationCallback -= new System.Net.Security.RemoteCertificateValidationCallback(RemoteCertificateValidate); //只保留一个
             ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(RemoteCertificateValidate);
         }
 
@@ -247,7 +248,7 @@ namespace pandaWebDown
                 {
                     if (size == -1) break;
                     mySM.Write(data, 0, size);
-                    if (mySM.Length > maxFileCodeLength * 1.4) return true;
+                    if (mySM.Length > maxFileCodeLength * 1.4) { myResponse.Close(); return true; }
                 }
                 //未指定编码或为自动时，从返回信息中找到网页类型
                 if (!(webCodeType != null && (webCodeType = webCodeType.Trim()) != "" && webCodeType.IndexOf("自动") == -1))
@@ -418,7 +419,7 @@ namespace pandaWebDown
             myRequest.Referer = fileDown_urlAnalyse(refererUrl);
 
             //设置请求的相关属性等
-            myRequest.Timeout = RTimeOut * 1000;  //连接超时时间
+            myRequest.Timeout = RTimeOut;  //连接超时时间（毫秒）
             myRequest.ReadWriteTimeout = RReadWriteTimeout * 1000;  //读取超时时间
             myRequest.ServicePoint.ConnectionLimit = int.MaxValue;
             myRequest.ServicePoint.Expect100Continue = RSExpect100Continue;
@@ -495,7 +496,7 @@ namespace pandaWebDown
             else firstPos += 3;
             if (url.IndexOf("//", firstPos) != -1)
             {
-                url = url.Substring(0, firstPos) + url.Substring(firstPos).Replace("//", "//");
+                url = url.Substring(0, firstPos) + url.Substring(firstPos).Replace("//", "/");
             }
 
             return url;
@@ -747,7 +748,7 @@ namespace pandaWebDown
             set.headAdds = this.headAdds;
             set.SOrigin = this.SOrigin;
             //变化的数据
-            set.dm_cookie = new dataManage_cookie(this.dm_cookie.getCookieString(), this.dm_cookie.cookieWeb); //根据设置时间的Cookie生成
+            set.dm_cookie = this.dm_cookie == null ? null : new dataManage_cookie(this.dm_cookie.getCookieString(), this.dm_cookie.cookieWeb); //根据设置时间的Cookie生成
             set.webCodeType = this.webCodeType;
             set.sleepLen = this.sleepLen;
             set.enterUrl = this.enterUrl;
@@ -1023,7 +1024,7 @@ namespace pandaWebDown
             //解析文件数据
             size = publicSub.byteToInt(data, start2);
             start2 = start2 + 4;
-            if (size > 0 && size < data.Length - start2)
+            if (size > 0 && size <= data.Length - start2)
             {
                 recodeCloudTranCode_FileCode(data, start2, size);
                 start2 = start2 + size;

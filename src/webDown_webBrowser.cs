@@ -28,6 +28,7 @@ namespace pandaWebDown
 
         public webDown_webBrowser()
         {
+            System.Net.ServicePointManager.ServerCertificateValidationCallback -= RemoteCertificateValidate;
             System.Net.ServicePointManager.ServerCertificateValidationCallback += RemoteCertificateValidate;
         }
 
@@ -67,8 +68,8 @@ namespace pandaWebDown
         // 证书校验
         private static bool RemoteCertificateValidate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate cert, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors error)
         {
-            // Only certificates with no policy errors are accepted; this handler is added to the
-            // process-wide ServicePointManager on each construction.
+            // Only certificates with no policy errors are accepted; each construction replaces its
+            // earlier copy of this handler in the process-wide ServicePointManager.
             return error == System.Net.Security.SslPolicyErrors.None;
         }
 
@@ -106,7 +107,7 @@ namespace pandaWebDown
                     myWeb.Navigate(enterUrl, null, postData, postContent);
                 }
                 myWeb.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(web_DocumentCompleted);
-                myWeb.Navigate(enterUrl);
+                if (postContent == "") myWeb.Navigate(enterUrl); //提交时不再覆盖POST
 
                 // Polls up to 100 times at 100 ms, so about 10 seconds at most, and stops early
                 // once the completed handler has set isDownOK and a document stream exists.
@@ -132,7 +133,7 @@ namespace pandaWebDown
 
                 nowWebCodeType = myWeb.Document.Encoding;
                 webCodeType = nowWebCodeType;
-                factUrl = myWeb.Url.ToString();
+                factUrl = nowfactUrl = myWeb.Url.ToString();
             }
             catch
             {

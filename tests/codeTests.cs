@@ -29,6 +29,12 @@ namespace pandaWebDown.Tests
             Assert.Equal(3, back.sleepLen);
             Assert.Equal("ua", back.RUserAgent);
             Assert.True(back.userDynamicUA);
+
+            Assert.Equal("a=1;b=2;", task.mySetCopy().dm_cookie.getCookieString());
+            Assert.Null(new webDown().mySetCopy().dm_cookie);
+            // 证书回调不随实例增加
+            for (int i = 0; i < 100; i++) new webDown();
+            Assert.True((ServicePointManager.ServerCertificateValidationCallback?.GetInvocationList().Length ?? 0) < 10);
         }
 
         [Fact]

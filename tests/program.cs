@@ -76,17 +76,15 @@ namespace pandaWebDown.Tests
             }
         }
 
-        // 发送下载任务，用 recodeMySet 解开回答（缓冲区后面留有空间）
+        // 发送下载任务，用 recodeMySet 解开回答
         public webDown download(webDown task, int pause = 0)
         {
             return decode(send(task.createMySet(true), 30000, pause));
         }
         public static webDown decode(byte[] packet)
         {
-            byte[] room = new byte[packet.Length + 64];
-            Buffer.BlockCopy(packet, 0, room, 0, packet.Length);
             webDown back = new webDown();
-            if (!back.recodeMySet(room, 0)) throw new Exception("packet not decoded, " + packet.Length + " bytes");
+            if (!back.recodeMySet(packet, 0)) throw new Exception("packet not decoded, " + packet.Length + " bytes");
             return back;
         }
 
@@ -138,6 +136,7 @@ namespace pandaWebDown.Tests
                 cookie = c.Request.Headers["Cookie"];
                 userAgent = c.Request.UserAgent;
                 body = new StreamReader(c.Request.InputStream).ReadToEnd();
+                if (c.Request.Url.AbsolutePath == "/slow") Thread.Sleep(3000);
                 byte[] page = Encoding.UTF8.GetBytes(text);
                 c.Response.ContentType = "text/html; charset=utf-8";
                 if (c.Request.Url.AbsolutePath == "/gzip")
@@ -152,9 +151,13 @@ namespace pandaWebDown.Tests
                     c.Response.ContentType = "text/html";
                 }
                 else c.Response.AddHeader("Set-Cookie", "sid=xyz; path=/");
-                c.Response.ContentLength64 = page.Length;
-                c.Response.OutputStream.Write(page, 0, page.Length);
-                c.Response.Close();
+                try
+                {
+                    c.Response.ContentLength64 = page.Length;
+                    c.Response.OutputStream.Write(page, 0, page.Length);
+                    c.Response.Close();
+                }
+                catch { } // 对方已经超时断开
             }
         }
 

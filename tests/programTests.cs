@@ -60,6 +60,11 @@ namespace pandaWebDown.Tests
                 p.download(task, 300);
                 Assert.Equal("POST", web.method);
                 Assert.Equal("x=1&y=2", web.body);
+
+                // RTimeOut 是毫秒
+                task.enterUrl = web.url + "slow";
+                task.RTimeOut = 1000;
+                Assert.Equal("", p.download(task).fileCode);
             }
         }
 
