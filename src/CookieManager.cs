@@ -49,6 +49,7 @@ namespace pandaWebDown
             for (int i = 0; cookies != null && i < cookies.Length; i++)
                 cookies[i] = null;
             cookies = null;
+            count = 0;
         }
 
         /// <summary>Cookie文字列とUrlからCookieContainerを生成する。
@@ -93,7 +94,7 @@ namespace pandaWebDown
                     // Two entries name the same attribute when their keys match ignoring case. The
                     // later one is copied over the earlier slot and removed, so the last
                     // occurrence wins, e.g. "a=1;b=2;A=3" leaves "A=3;b=2".
-                    if (om[j].Substring(0, i).ToLower() != om[k].Substring(0, k1).ToLower()) continue;//二つ目のExpiresなら処理
+                    if (om[j].Substring(0, i).Trim().ToLower() != om[k].Substring(0, k1).Trim().ToLower()) continue;//二つ目のExpiresなら処理
                     om[j] = om[k];//最後のExpiresが有効なので置き換え
                     // Shifting left and shrinking c keeps the first c entries of om as the live
                     // list; entries past c are stale and never read.
@@ -134,11 +135,12 @@ namespace pandaWebDown
         {
             // The passed container is kept as is, not copied, and the same object is returned.
             container = cookie;
-            IsSynced = true;
+            this.Url = publicSub.analyseWebsiteBaseAddress(url.ToString());
             // count is cleared before SetCookies, so the list then holds exactly the cookies the
             // container gives for url.
             count = 0;
             SetCookies(cookie.GetCookies(url));
+            IsSynced = true;
             return cookie;
         }
 
@@ -201,12 +203,12 @@ namespace pandaWebDown
                 if (cookies[i].Name != name) continue;
                 return i;
             }
-            // The array grows by 50 once only one free slot would remain. A null array would fail
-            // here, because Length is read from the null field.
+            // The array grows by 50 once only one free slot would remain; after Release it is made
+            // again.
             if (cookies == null || count + 1 >= cookies.Length)
             {
                 Cookie[] oldCookies = cookies;
-                cookies = new Cookie[cookies.Length + 50];
+                cookies = new Cookie[(cookies == null ? 0 : cookies.Length) + 50];
                 for (int i = 0; oldCookies != null && i < count; i++) cookies[i] = oldCookies[i];
             }
 
@@ -231,7 +233,7 @@ namespace pandaWebDown
             if (cookies == null || count + 1 >= cookies.Length)
             {
                 Cookie[] oldCookies = cookies;
-                cookies = new Cookie[cookies.Length + 50];
+                cookies = new Cookie[(cookies == null ? 0 : cookies.Length) + 50];
                 for (int i = 0; oldCookies != null && i < count; i++) cookies[i] = oldCookies[i];
             }
 
@@ -268,6 +270,7 @@ namespace pandaWebDown
                     isUpdated = true;
                     return;
                 }
+                return;
             }
 
             if (cookies == null || count == 0)
@@ -277,8 +280,6 @@ namespace pandaWebDown
                 return;
             }
 
-            // Reaching here after a deletion request that found no match falls through, so an
-            // expired cookie with a new name is still added.
             for (int i = 0; i < count; i++)
             {
                 if (cookies[i].Name != cookie.Name) continue;
@@ -287,7 +288,7 @@ namespace pandaWebDown
                 if (cookies[i].Value != cookie.Value)
                 {
                     //名前が同じで内容が違うなら上書き
-                    cookies[i].Value = cookie.Value;
+                    cookies[i].Value = cookie.Value.Replace(",", "%2C");
                     this.isUpdated = true;
                 }
                 return;

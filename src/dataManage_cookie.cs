@@ -46,7 +46,7 @@ namespace pandaWebDown
             cookie = createCookie(myCookie, uri);
         }
         /// <summary>
-        /// After clear(), all is null, so any later add or update through the array throws.
+        /// After clear(), all is null and empty; the next add allocates it again.
         /// </summary>
         public void clear()
         {
@@ -56,6 +56,7 @@ namespace pandaWebDown
             for (int i = 0; all != null && i < all.Length; i++)
                 all[i] = null;
             all = null;
+            allNum = 0;
         }
         public CookieContainer createCookie(string strCookie, string webUrl)
         {
@@ -82,7 +83,7 @@ namespace pandaWebDown
                     // pair. The later entry replaces slot i, the tail shifts left over slot k, and
                     // i is stepped back so the new slot i is checked again against the entries
                     // that remain.
-                    if (strArr[i].Substring(0, j).ToLower() == strArr[k].Substring(0, c).ToLower())
+                    if (strArr[i].Substring(0, j).Trim().ToLower() == strArr[k].Substring(0, c).Trim().ToLower())
                     {
                         strArr[i] = strArr[k];
                         int m;
@@ -117,11 +118,12 @@ namespace pandaWebDown
         public CookieContainer createCookie(CookieContainer newCookie, Uri uri)
         {
             cookie = newCookie;
-            // noUpdate is set before updateCookie, which returns at once when noUpdate is true.
-            // allNum is reset, so this leaves the list empty and keeps only the given container.
-            noUpdate = true;
+            // allNum is reset, so the list then holds the cookies the container gives for uri, kept
+            // under its base address. noUpdate is set after loading, so later updates are ignored.
+            cookieWeb = publicSub.analyseWebsiteBaseAddress(uri.ToString());
             allNum = 0;
             updateCookie(newCookie.GetCookies(uri));
+            noUpdate = true;
             return newCookie;
 
         }
@@ -180,12 +182,11 @@ namespace pandaWebDown
                     return i;
             }
             // The array grows by 50 before it would fill, so with 50 slots the 50th cookie (allNum
-            // 49) already triggers growth to 100. If all is null, all.Length throws before any
-            // copy is made.
+            // 49) already triggers growth to 100. After clear() all is null and is made again.
             if (all == null || allNum + 1 >= all.Length)
             {
                 Cookie[] temp = all;
-                all = new Cookie[all.Length + 50];
+                all = new Cookie[(all == null ? 0 : all.Length) + 50];
                 for (int i = 0; temp != null && i < allNum; i++)
                 {
                     all[i] = temp[i];
@@ -210,7 +211,7 @@ namespace pandaWebDown
             if (all == null || allNum + 1 >= all.Length)
             {
                 Cookie[] temp = all;
-                all = new Cookie[all.Length + 50];
+                all = new Cookie[(all == null ? 0 : all.Length) + 50];
                 for (int i = 0; temp != null && i < allNum; i++)
                 {
                     all[i] = temp[i];
@@ -263,7 +264,7 @@ namespace pandaWebDown
                 {
                     // Only a changed value sets updated; domain, path and expiry of the incoming
                     // cookie are not copied onto the stored one.
-                    if (all[i].Value != ck.Value) { all[i].Value = ck.Value; updated = true; }
+                    if (all[i].Value != ck.Value) { all[i].Value = ck.Value.Replace(",", "%2C"); updated = true; }
                     return;
                 }
             }

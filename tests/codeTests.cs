@@ -69,6 +69,24 @@ namespace pandaWebDown.Tests
             cookie.updateCookie(new Cookie("A", "3") { Expires = DateTime.Now.AddDays(-1) });
             cookie.updateCookie(new Cookie("c", "deleted") { Expires = DateTime.Now.AddDays(1) });
             Assert.Equal("b=5;", cookie.getCookieString());
+
+            // 改成带逗号的值仍能生成 CookieContainer；清空后还能再加
+            cookie.updateCookie(new Cookie("b", "x,y"));
+            Assert.Equal("b=x%2Cy;", cookie.getCookieString());
+            Assert.NotNull(cookie.getCookie());
+            cookie.clear();
+            cookie.updateCookie(new Cookie("d", "1"));
+            Assert.Equal("d=1;", cookie.getCookieString());
+
+            // 从 CookieContainer 载入，之后不再更新
+            CookieContainer jar = new CookieContainer();
+            jar.Add(new Uri("http://localhost:8080/"), new Cookie("s", "1"));
+            Uri page = new Uri("http://localhost:8080/a");
+            dataManage_cookie loaded = new dataManage_cookie(jar, page);
+            loaded.updateCookie(new Cookie("t", "2"));
+            Assert.Equal("s=1;", loaded.getCookieString());
+            Assert.Equal("s=1", loaded.getCookie().GetCookieHeader(page));
+            Assert.Equal("s=1;", new CookieManager(jar, page).ToCookieString());
         }
     }
 }
