@@ -275,7 +275,7 @@ namespace pandaWebDown
 
             if (cookies == null || count == 0)
             {
-                int i = AddCookie(cookie);
+                AddCookie(cookie);
                 this.isUpdated = true;
                 return;
             }
@@ -384,8 +384,8 @@ namespace pandaWebDown
             if (browser.Document != null && browser.Document.Cookie != null && mode != 1)
             {
                 // The WinINet result is fetched but not used in the merged string.
-                string strClickCookie = GetWinInetCookie(browser.Url.ToString());
-                cookie1 = browser.Document.Cookie.ToString();
+                GetWinInetCookie(browser.Url.ToString());
+                cookie1 = browser.Document.Cookie;
             }
 
             //マージするとき、内部（クライアント他：cookie0）が優先
@@ -425,17 +425,14 @@ namespace pandaWebDown
             }
 
             System.Text.StringBuilder sb = new System.Text.StringBuilder(1000);
-            do
+            foreach (string key in hashtable.Keys)
             {
-                foreach (string key in hashtable.Keys)
-                {
-                    sb.Append(key);
-                    // An entry without "=" is written back as a bare name, e.g. "flag;".
-                    if (hashtable[key] != "") sb.Append("=" + hashtable[key]);
-                    sb.Append(";");
-                }
-
-            } while (false); return sb.ToString();
+                sb.Append(key);
+                // An entry without "=" is written back as a bare name, e.g. "flag;".
+                if (hashtable[key] != "") sb.Append("=" + hashtable[key]);
+                sb.Append(";");
+            }
+            return sb.ToString();
         }
 
         private static string GetWinInetCookie(string url)

@@ -142,7 +142,7 @@ namespace pandaWebDown
             int requestLength = 0;
 
             System.Net.IPAddress iPAddress = System.Net.IPAddress.Parse(ListenAddress);
-            System.Net.IPEndPoint iPEndPoint = new System.Net.IPEndPoint(iPAddress, (int)ListenPort);
+            System.Net.IPEndPoint iPEndPoint = new System.Net.IPEndPoint(iPAddress, ListenPort);
             System.Net.Sockets.Socket socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
 
             try
@@ -466,20 +466,20 @@ namespace pandaWebDown
             try
             {
                 System.Net.IPAddress iPAddress = System.Net.IPAddress.Parse(ListenAddress);
-                System.Net.IPEndPoint iPEndPoint = new System.Net.IPEndPoint(iPAddress, (int)ListenPort);
+                System.Net.IPEndPoint iPEndPoint = new System.Net.IPEndPoint(iPAddress, ListenPort);
                 System.Net.Sockets.Socket client = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
                 client.Connect(iPEndPoint);
                 client.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.SendTimeout, 1000);
                 client.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReceiveTimeout, 1000);
                 var request = new byte[5];
-                request[0] = (byte)255;
-                request[1] = (byte)255;
-                request[2] = (byte)0;
-                request[3] = (byte)0;
-                request[4] = (byte)1;
-                var count = client.Send(request, request.Length, System.Net.Sockets.SocketFlags.None);
+                request[0] = 255;
+                request[1] = 255;
+                request[2] = 0;
+                request[3] = 0;
+                request[4] = 1;
+                client.Send(request, request.Length, System.Net.Sockets.SocketFlags.None);
                 System.Threading.Thread.Sleep(100);
-                count = client.Receive(request, request.Length, System.Net.Sockets.SocketFlags.None);
+                client.Receive(request, request.Length, System.Net.Sockets.SocketFlags.None);
                 client.Close();
                 return;
             }

@@ -255,7 +255,7 @@ namespace pandaWebDown
             // by name and returns, so it is not added twice.
             if (all == null || allNum == 0)
             {
-                int ad = addNewCookie(ck);
+                addNewCookie(ck);
                 updated = true;
             }
             for (int i = 0; i < allNum; i++)
@@ -359,8 +359,8 @@ namespace pandaWebDown
             {
                 // The result of this call is not used. The merged text comes from Document.Cookie
                 // only.
-                string url = GetCookies(myWeb.Url.ToString());
-                nowCookie = myWeb.Document.Cookie.ToString();
+                GetCookies(myWeb.Url.ToString());
+                nowCookie = myWeb.Document.Cookie;
                 
             }
             

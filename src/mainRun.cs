@@ -47,24 +47,23 @@ namespace pandaWebDown
             windowsEditionIs32 = publicSub.Is32Bit(myExeIs32Bit);
             myExeIs32Bit = publicSub.getMyExeIs32Bit();
 
-            int err = 0;
             string useSet = publicSub.readToFileString(sysSetFileName);
 
-            string myID = publicSub.readToXml(useSet, ("sysMyID").ToLower());
+            string myID = publicSub.readToXml(useSet, "sysmyid");
             if (myID == null || !publicSub.IsNumeric(myID, 1, 1))
             {
                 return 0;
             }
             sysMyID = long.Parse(myID);
 
-            myID = publicSub.readToXml(useSet, ("myIP").ToLower());
+            myID = publicSub.readToXml(useSet, "myip");
             if (myID == null || myID == "")
             {
                 return 0;
             }
             myIP = myID;
 
-            myID = publicSub.readToXml(useSet, ("myPort").ToLower());
+            myID = publicSub.readToXml(useSet, "myport");
             if (myID == null || !publicSub.IsNumeric(myID, 1, 1))
             {
                 return 0;
@@ -171,15 +170,12 @@ namespace pandaWebDown
         //主控线程服务
         private void manageSystem()
         {
-            int i, n, cl;
-            string cs, c2, c5, myError;
+            int i, cl;
 
             byte[] myTemp;
 
             byte[] socketInt = new byte[1024 * 10];
             int socketLen = 0;
-            byte[] socketData = new byte[50050];
-            int socketDataLen = 0;
 
             //接收初始数据建立的下载任务
             byte[] downSet = new byte[1024 * 100];
@@ -200,7 +196,7 @@ namespace pandaWebDown
                 socket.Listen(100);
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 10000);
             }
-            catch (Exception ee)
+            catch
             {
                 systemEstate = 3;
                 return;
@@ -498,11 +494,11 @@ namespace pandaWebDown
             socketData[3] = 0x00;
             socketData[4] = 1;
 
-            int socketLen = socket.Send(socketData, socketData.Length, SocketFlags.None);
+            socket.Send(socketData, socketData.Length, SocketFlags.None);
             Thread.Sleep(100);
             try
             {
-                socketLen = socket.Receive(socketData, socketData.Length, SocketFlags.None);
+                socket.Receive(socketData, socketData.Length, SocketFlags.None);
             }
             catch
             { }

@@ -68,7 +68,7 @@ namespace pandaWebDown
         }
         public static int byteToInt(byte[] data, int start)
         {
-            return (int)(data[start] | (data[start + 1] << 8) | (data[start + 2] << 16) | (data[start + 3] << 24));
+            return data[start] | (data[start + 1] << 8) | (data[start + 2] << 16) | (data[start + 3] << 24);
         }
         public static void intToByte(byte[] data, int start, int v)
         {

@@ -193,7 +193,7 @@ namespace pandaWebDown
                 }
                 catch (WebException WebEx)
                 {
-                    if (WebEx.Message.ToString() == "操作超时")
+                    if (WebEx.Message == "操作超时")
                     {
                         try
                         {
@@ -255,7 +255,7 @@ namespace pandaWebDown
                 {
                     webCodeType = getMyWebType_cloud(ref myRequest, ref myResponse);
                 }
-                fileValueIsZip = myResponse.ContentEncoding.ToString().Trim().ToLower();
+                fileValueIsZip = myResponse.ContentEncoding.Trim().ToLower();
                 fileValue = mySM.ToArray();
 
                 //清除
@@ -294,7 +294,7 @@ namespace pandaWebDown
                     mySM = null;
                 }
                 catch { }
-                exceptionStr = er.Message.ToString();
+                exceptionStr = er.Message;
                 if (exceptionStr == "" || exceptionStr.IndexOf("操作超时") != -1 || exceptionStr.IndexOf("操作已超时") != -1 || exceptionStr.IndexOf("请求被中止") != -1 || exceptionStr.IndexOf("请求已被取消") != -1)
                 {
                     errStr = "Err:操作超时";
@@ -348,8 +348,8 @@ namespace pandaWebDown
                     return false;
                 }
             }
-            fileValueIsZip = myResponse.ContentEncoding.ToString().Trim().ToLower();
-            if (myResponse.ContentEncoding.ToString().Trim().ToLower() == "gzip")
+            fileValueIsZip = myResponse.ContentEncoding.Trim().ToLower();
+            if (myResponse.ContentEncoding.Trim().ToLower() == "gzip")
             {
                 mySM.Position = 0;
                 //用GZIP解压
@@ -370,7 +370,7 @@ namespace pandaWebDown
                 mySM = SmTemp;
                 SmTemp = null;
             }
-            else if (myResponse.ContentEncoding.ToString().Trim().ToLower() == "deflate")
+            else if (myResponse.ContentEncoding.Trim().ToLower() == "deflate")
             {
                 mySM.Position = 0;
                 //用Deflate解压
@@ -660,13 +660,13 @@ namespace pandaWebDown
                 int thisPos = publicSub.labelMainInfoCode(ref checkCode, pos, 1000);
                 if (thisPos == 0) break;
                 string cc = checkCode.Substring(pos, thisPos + 1 - pos);
-                string ccValue = publicSub.labelKeyWordValue(cc, "http-equiv".ToLower());
+                string ccValue = publicSub.labelKeyWordValue(cc, "http-equiv");
                 if (ccValue == null || ccValue == "") tempPos = thisPos;
                 else
                 {
-                    ccValue = publicSub.labelKeyWordValue(cc, "charset".ToLower());
+                    ccValue = publicSub.labelKeyWordValue(cc, "charset");
                     if (ccValue != null && ccValue != "") return ccValue;
-                    ccValue = publicSub.labelKeyWordValue(cc, "content".ToLower());
+                    ccValue = publicSub.labelKeyWordValue(cc, "content");
                     if (ccValue != null && ccValue != "") return ccValue;
                     tempPos = thisPos;
                 }
@@ -691,7 +691,7 @@ namespace pandaWebDown
                 int thisPos = publicSub.labelMainInfoCode(ref checkCode, pos, 1000);
                 if (thisPos == 0) break;
                 string cc = checkCode.Substring(pos, thisPos + 1 - pos);
-                string ccValue = publicSub.labelKeyWordValue(cc, "charset".ToLower());
+                string ccValue = publicSub.labelKeyWordValue(cc, "charset");
                 if (ccValue != null && ccValue != "") webCodeType = ccValue;
                 tempPos = thisPos;
                 tempPos++;
@@ -706,7 +706,7 @@ namespace pandaWebDown
                     if (zhcnEndPos != 0)
                     {
                         string zhcnLabEl = checkCode.Substring(zhcnPos, zhcnEndPos + 1 - zhcnPos);
-                        string zhcnValue = publicSub.labelKeyWordValue(zhcnLabEl, "lang".ToLower());
+                        string zhcnValue = publicSub.labelKeyWordValue(zhcnLabEl, "lang");
                         if (zhcnValue != null && zhcnValue != "")
                         {
                             if (zhcnValue == "zh-cn") webCodeType = "gb2312";
