@@ -113,15 +113,15 @@ namespace pandaWebDown
             for (int i = 0; i < c; i++)
             {
                 int l = om[i].IndexOf("=");
-                string value = "", n = "";//×＝ないvalue := om[i];
-                if (l == -1) value = om[i].Trim(); else
+                string name = "", value = "";//×＝ないname := om[i];
+                if (l == -1) name = om[i].Trim(); else
                 {
-                    value = om[i].Substring(0, l).Trim();
-                    n = om[i].Substring(l + 1).Trim();//×＝有るのでvalue := Cookieの要素
+                    name = om[i].Substring(0, l).Trim();
+                    value = om[i].Substring(l + 1).Trim();//×＝有るのでvalue := Cookieの要素
                 }
                 // AddCookie returns -1 only for a blank name, e.g. the empty piece after a
                 // trailing ";".
-                int k3 = AddCookie(value, n);
+                int k3 = AddCookie(name, value);
                 if (k3 == -1)
                 {
                     continue;
@@ -374,62 +374,62 @@ namespace pandaWebDown
             // Any value outside 0..2 is treated as 2, meaning both sources.
             if (mode < 0 || mode > 2) mode = 2;
 
-            string cookie0 = "";
+            string clientCookie = "";
             if (browser.Url != null && mode != 0)
-                cookie0 = publicSub.getCookieForSystem(browser.Url);//クライアント他
-            if (cookie0 == null) cookie0 = "";
+                clientCookie = publicSub.getCookieForSystem(browser.Url);//クライアント他
+            if (clientCookie == null) clientCookie = "";
 
-            string cookie1 = "";
+            string browserCookie = "";
 
             if (browser.Document != null && browser.Document.Cookie != null && mode != 1)
             {
                 // The WinINet result is fetched but not used in the merged string.
                 GetWinInetCookie(browser.Url.ToString());
-                cookie1 = browser.Document.Cookie;
+                browserCookie = browser.Document.Cookie;
             }
 
-            //マージするとき、内部（クライアント他：cookie0）が優先
-            Dictionary<string, string> hashtable = new Dictionary<string, string>();
-            string[] NekoHouseInside = cookie0.Split(";".ToCharArray());
-            string[] NekoHouseOutside = cookie1.Split(";".ToCharArray());
-            // cookie0 entries go in first, and later duplicates never overwrite, so the client
+            //マージするとき、内部（クライアント他：clientCookie）が優先
+            Dictionary<string, string> cookieDic = new Dictionary<string, string>();
+            string[] clientCookies = clientCookie.Split(";".ToCharArray());
+            string[] browserCookies = browserCookie.Split(";".ToCharArray());
+            // clientCookie entries go in first, and later duplicates never overwrite, so the client
             // side wins on a name clash.
-            for (int i = 0; mode != 0 && NekoHouseInside != null && i < NekoHouseInside.Length; i++)
+            for (int i = 0; mode != 0 && clientCookies != null && i < clientCookies.Length; i++)
             {
-                string strCookie = NekoHouseInside[i].Trim();
-                int neko = strCookie.IndexOf("=");
+                string strCookie = clientCookies[i].Trim();
+                int pos = strCookie.IndexOf("=");
                 string strName = "", strValue = "";//×＝ないvalue := om[i];
-                if (neko == -1) strName = strCookie;
+                if (pos == -1) strName = strCookie;
                 else
                 {
-                    strName = strCookie.Substring(0, neko).Trim();
-                    strValue = strCookie.Substring(neko + 1).Trim();//＝有るのでvalue := Cookieの要素
+                    strName = strCookie.Substring(0, pos).Trim();
+                    strValue = strCookie.Substring(pos + 1).Trim();//＝有るのでvalue := Cookieの要素
                 }
                 // ContainsKey is checked before the name is trimmed. The name is already trimmed
                 // above, so the order has no effect.
-                if (!hashtable.ContainsKey(strName) && (strName = strName.Trim()) != "")hashtable.Add(strName, strValue.Trim());
+                if (!cookieDic.ContainsKey(strName) && (strName = strName.Trim()) != "")cookieDic.Add(strName, strValue.Trim());
             }
 
-            for (int i = 0; mode != 1 && NekoHouseOutside != null && i < NekoHouseOutside.Length; i++)
+            for (int i = 0; mode != 1 && browserCookies != null && i < browserCookies.Length; i++)
             {
-                string strCookie = NekoHouseOutside[i].Trim();
-                int neko = strCookie.IndexOf("=");
+                string strCookie = browserCookies[i].Trim();
+                int pos = strCookie.IndexOf("=");
                 string strName = "", strValue = "";//×＝ないvalue := om[i];
-                if (neko == -1) strName = strCookie;
+                if (pos == -1) strName = strCookie;
                 else
                 {
-                    strName = strCookie.Substring(0, neko).Trim();
-                    strValue = strCookie.Substring(neko + 1).Trim();//＝有るのでvalue := Cookieの要素
+                    strName = strCookie.Substring(0, pos).Trim();
+                    strValue = strCookie.Substring(pos + 1).Trim();//＝有るのでvalue := Cookieの要素
                 }
-                if (!hashtable.ContainsKey(strName) && (strName = strName.Trim()) != "")hashtable.Add(strName, strValue.Trim());
+                if (!cookieDic.ContainsKey(strName) && (strName = strName.Trim()) != "")cookieDic.Add(strName, strValue.Trim());
             }
 
             System.Text.StringBuilder sb = new System.Text.StringBuilder(1000);
-            foreach (string key in hashtable.Keys)
+            foreach (string key in cookieDic.Keys)
             {
                 sb.Append(key);
                 // An entry without "=" is written back as a bare name, e.g. "flag;".
-                if (hashtable[key] != "") sb.Append("=" + hashtable[key]);
+                if (cookieDic[key] != "") sb.Append("=" + cookieDic[key]);
                 sb.Append(";");
             }
             return sb.ToString();

@@ -29,21 +29,21 @@ namespace pandaWebDown
             AllowTrim = IniFile.InitMainIni();
 
             //1.读取参数
-            string a;
-            string b = IniFile.ReadAllText(ConfigFileName);
-            a = IniFile.GetValue(b, "port");
-            var invalid = string.IsNullOrEmpty(a) || !IniFile.IsNumeric(a, 1, 1);
+            string value;
+            string text = IniFile.ReadAllText(ConfigFileName);
+            value = IniFile.GetValue(text, "port");
+            var invalid = string.IsNullOrEmpty(value) || !IniFile.IsNumeric(value, 1, 1);
             if (!invalid) 
-                ListenPort = int.Parse(a);
+                ListenPort = int.Parse(value);
             else 
                 return 0;
 
-            ExpectedKey = IniFile.GetValue(b, "memname");
+            ExpectedKey = IniFile.GetValue(text, "memname");
             invalid = !string.IsNullOrEmpty(ExpectedKey) && ExpectedKey.Length == 16;
             if (!invalid) return 0; else return 1;
         }
 
-        public int Start2()
+        public int Start()
         {
             //=======================  启动线程
             try

@@ -35,7 +35,7 @@ namespace pandaWebDown
         private Thread manageThread = null;
 
         private DateTime threadActivity = DateTime.Now;
-        private DateTime mainSocektDT = DateTime.Now;
+        private DateTime mainSocketDT = DateTime.Now;
         private DateTime aboveMemClear = DateTime.Now;
         private DateTime aboveDownDT = DateTime.Now;
 
@@ -49,26 +49,26 @@ namespace pandaWebDown
 
             string useSet = publicSub.readToFileString(sysSetFileName);
 
-            string myID = publicSub.readToXml(useSet, "sysmyid");
-            if (myID == null || !publicSub.IsNumeric(myID, 1, 1))
+            string setValue = publicSub.readToXml(useSet, "sysmyid");
+            if (setValue == null || !publicSub.IsNumeric(setValue, 1, 1))
             {
                 return 0;
             }
-            sysMyID = long.Parse(myID);
+            sysMyID = long.Parse(setValue);
 
-            myID = publicSub.readToXml(useSet, "myip");
-            if (myID == null || myID == "")
+            setValue = publicSub.readToXml(useSet, "myip");
+            if (setValue == null || setValue == "")
             {
                 return 0;
             }
-            myIP = myID;
+            myIP = setValue;
 
-            myID = publicSub.readToXml(useSet, "myport");
-            if (myID == null || !publicSub.IsNumeric(myID, 1, 1))
+            setValue = publicSub.readToXml(useSet, "myport");
+            if (setValue == null || !publicSub.IsNumeric(setValue, 1, 1))
             {
                 return 0;
             }
-            myPort = int.Parse(myID);
+            myPort = int.Parse(setValue);
             try
             {
                 File.Delete(sysSetFileName);
@@ -126,7 +126,7 @@ namespace pandaWebDown
                 systemOut = false;
                 while (!(systemOut))
                 {
-                    if ((DateTime.Now - mainSocektDT).TotalMinutes > 2) break;
+                    if ((DateTime.Now - mainSocketDT).TotalMinutes > 2) break;
 
                     if (systemEstate == 1) 
                     {
@@ -208,7 +208,7 @@ namespace pandaWebDown
             {
                 while (true)
                 {
-                    if ((DateTime.Now - mainSocektDT).TotalMinutes > 1) break; //软监控
+                    if ((DateTime.Now - mainSocketDT).TotalMinutes > 1) break; //软监控
 
                     threadActivity = DateTime.Now;
 
@@ -251,13 +251,13 @@ namespace pandaWebDown
 
                     if (downSetLen >= 12 && downSet[0] == 0xFF && downSet[1] == 0xFF && downSet[2] == 0x00 && downSet[3] == 0x00)
                     {
-                        long cl2 = publicSub.byteToLong(downSet, 4);
-                        if (cl2 == mainRun.sysMyID) 
+                        long packetID = publicSub.byteToLong(downSet, 4);
+                        if (packetID == mainRun.sysMyID) 
                         {
                             if (downSet[12] == 1)
                             {
                                 //心跳 
-                                mainSocektDT = DateTime.Now;
+                                mainSocketDT = DateTime.Now;
                                 downSet[12] = mySoftCheck(); 
                                 vsSocket.Send(downSet, downSetLen, SocketFlags.None);
                                 vsSocket.Close();

@@ -309,10 +309,10 @@ namespace pandaWebDown
         {
             string myWebType = "";
             string response = myResponse.ContentType.ToLower();
-            string ddd = myResponse.Headers["Accept-Language"];
-            if (ddd != null && ddd != "") response = response + "; " + ddd.ToLower();
-            ddd = myRequest.Headers["Accept-Language"];
-            if (ddd != null && ddd != "") response = response + "; " + ddd.ToLower();
+            string headerValue = myResponse.Headers["Accept-Language"];
+            if (headerValue != null && headerValue != "") response = response + "; " + headerValue.ToLower();
+            headerValue = myRequest.Headers["Accept-Language"];
+            if (headerValue != null && headerValue != "") response = response + "; " + headerValue.ToLower();
 
             if (response.IndexOf("utf-8") != -1)
             {
@@ -551,7 +551,7 @@ namespace pandaWebDown
         }
 
         //找到网页编码
-        private string findWebCodeSort(string code, string reuqestCodeType)
+        private string findWebCodeSort(string code, string requestCodeType)
         {
             string codeType = "utf-8";
             int utfNumber = code.IndexOf("utf-8");
@@ -631,7 +631,7 @@ namespace pandaWebDown
             else if (gb2312Number == -1 && big5Number == -1)
             {
                 int myPos = code.IndexOf("zh-cn");
-                if (myPos == -1) myPos = reuqestCodeType.IndexOf("zh-cn");
+                if (myPos == -1) myPos = requestCodeType.IndexOf("zh-cn");
                 if ((utfNumber == -1 && gb2312Number == -1) && myPos != -1) gb2312Number = myPos;
             }
             //最后结算
@@ -705,8 +705,8 @@ namespace pandaWebDown
                     int zhcnEndPos = publicSub.labelMainInfoCode(ref checkCode, zhcnPos, 1000);
                     if (zhcnEndPos != 0)
                     {
-                        string zhcnLabEl = checkCode.Substring(zhcnPos, zhcnEndPos + 1 - zhcnPos);
-                        string zhcnValue = publicSub.labelKeyWordValue(zhcnLabEl, "lang");
+                        string zhcnLabel = checkCode.Substring(zhcnPos, zhcnEndPos + 1 - zhcnPos);
+                        string zhcnValue = publicSub.labelKeyWordValue(zhcnLabel, "lang");
                         if (zhcnValue != null && zhcnValue != "")
                         {
                             if (zhcnValue == "zh-cn") webCodeType = "gb2312";
@@ -948,12 +948,12 @@ namespace pandaWebDown
             if (memPos > 0) mySM.Write(postData, 0, postData.Length);
             if ((!ask) && fileCode != null && fileCode.Length > 0)
             {
-                byte[] haha = publicSub.stringToBytes(fileCode);
+                byte[] fileCodeBytes = publicSub.stringToBytes(fileCode);
                 memPos = 0;
-                if (haha != null) memPos = haha.Length;
+                if (fileCodeBytes != null) memPos = fileCodeBytes.Length;
                 publicSub.intToByte(pandaHead, 0, memPos);
                 mySM.Write(pandaHead, 0, 4);
-                if (haha != null) mySM.Write(haha, 0, haha.Length);
+                if (fileCodeBytes != null) mySM.Write(fileCodeBytes, 0, fileCodeBytes.Length);
             }
             else //写入0也要4字节的
             {

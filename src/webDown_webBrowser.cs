@@ -210,21 +210,21 @@ namespace pandaWebDown
                     if (headIndex == -1) headIndex = getWebCode.ToLower().IndexOf("<body");
                 }
 
-                string webcodeType = "";
+                string webCode = "";
                 if (headIndex == -1)
                 {
                     headContent = "";
-                    webcodeType = myWeb.Document.Body.InnerHtml;
+                    webCode = myWeb.Document.Body.InnerHtml;
                 }
                 else
                 {
                     headContent = getWebCode.Substring(0, headIndex);
                     // Head markup is kept from the raw source, while the body comes from the live
                     // DOM, so script changes to the body are included.
-                    webcodeType = headContent + " <body> " + myWeb.Document.Body.InnerHtml + " </body> </html> ";
+                    webCode = headContent + " <body> " + myWeb.Document.Body.InnerHtml + " </body> </html> ";
                 }
 
-                fileCode = webcodeType;
+                fileCode = webCode;
             }
             catch
             {
