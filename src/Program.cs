@@ -279,7 +279,7 @@ namespace pandaWebDown
                 socket.Close();
                 socket = null;
                 MonitorState = 2;
-                for (slot = 0; slot < 1000; slot++)
+                for (slot = 0; slot < this.WorkerThreads.Length; slot++)
                 {
                     if (this.WorkerThreads[slot] != null)
                     {
@@ -297,7 +297,7 @@ namespace pandaWebDown
                 var exitStart = DateTime.Now;
                 while (true)
                 {
-                    for (slot = 0; slot < 1000; slot++)
+                    for (slot = 0; slot < this.WorkerThreads.Length; slot++)
                     {
                         if (this.WorkerThreads[slot] == null)
                         {
@@ -312,7 +312,7 @@ namespace pandaWebDown
                         }
                     }
 
-                    if (slot >= 1000) break;
+                    if (slot >= this.WorkerThreads.Length) break;
                     var ts = DateTime.Now - exitStart;
                     if (ts.TotalMinutes > 5)
                     {

@@ -318,7 +318,7 @@ namespace pandaWebDown
                 systemEstate = 2;
 
                 //通知所有线程工作
-                for (int idg = 0; idg < 1000; idg++)
+                for (int idg = 0; idg < this.downThread.Length; idg++)
                 {
                     if (this.downThread[idg] == null) continue;
 
@@ -336,14 +336,14 @@ namespace pandaWebDown
                 DateTime waitDT = DateTime.Now;
                 while (true)
                 {
-                    for (i = 0; i < 1000; i++)
+                    for (i = 0; i < this.downThread.Length; i++)
                     {
                         if (this.downThread[i] == null) continue;
                         if (this.threadEstate[i] == 0 || this.threadEstate[i] == 1) { this.downThread[i] = null; continue; }
                         break;
                     }
 
-                    if (i >= 1000) break;
+                    if (i >= this.downThread.Length) break;
                     if ((DateTime.Now - waitDT).TotalMinutes > 5) break;
                     Thread.Sleep(1000);
                 }
