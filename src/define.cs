@@ -16,6 +16,6 @@ namespace pandaWebDown
         /// </summary>
         public static string pandaPostMake = "__432pandaCollectPost534__";
         
-        public static string[] urlSuffix = ("com,cn,net,org,gov,info,biz,cc,asia,tv,cd,ph,tel,hk,us,tw,idv,pro,museum,coop,aero,mil,中国,公司,网络,mobi,name,me").ToLower().Split(",".ToCharArray());
+        public static string[] urlSuffix = "com,cn,net,org,gov,info,biz,cc,asia,tv,cd,ph,tel,hk,us,tw,idv,pro,museum,coop,aero,mil,中国,公司,网络,mobi,name,me".Split(",".ToCharArray());
     }
 }
